@@ -36,6 +36,8 @@ public class main : MonoBehaviour
     private string webdata;
     public GameObject template1;
     public GameObject template2;
+    public string server = "https://schedule-server.example/schedule/schedule.php";
+    private List<GameObject> rows = new List<GameObject>();
     private int webphase = 1;
 
     private int stamp;
@@ -66,11 +68,14 @@ public class main : MonoBehaviour
         float posy = template1.transform.position.y;
         int i;
         int f = 0;
+        foreach (var row in rows) Destroy(row);
+        rows.Clear();
         for (i = 0; i < shows.Count; i++)
         {
             GameObject template = ((f & 1) == 0) ? template1 : template2;
             GameObject rec = GameObject.Instantiate(template, template.transform.parent);
             rec.SetActive(true);
+            rows.Add(rec);
             rec.transform.position = new Vector3(template.transform.position.x, posy, template.transform.position.z);
             rec.transform.GetChild(0).GetComponent<TextMeshProUGUI>().text = shows[i].name;
             rec.transform.GetChild(1).GetComponent<TextMeshProUGUI>().text = shows[i].firstdh.ToString("t");
@@ -161,7 +166,7 @@ public class main : MonoBehaviour
                 break;
             case 2:
                 webresult = 0;
-                StartCoroutine(GetRequest("https://schedule-server.example/schedule/schedule.php?r=9$select%20value%20from%20prstamp$1"));
+                StartCoroutine(GetRequest(server + "?r=9$select%20value%20from%20prstamp$1"));
                 webphase = 3;
                 break;
             case 3:
@@ -177,7 +182,7 @@ public class main : MonoBehaviour
                 else
                 {
                     webresult = 0;
-                    StartCoroutine(GetRequest("https://schedule-server.example/schedule/schedule.php?r=9$select%20id,name,room,firstdateandhour,repeatnumber,excludedates,ltext,stext,resa%20from%20prshows$1"));
+                    StartCoroutine(GetRequest(server + "?r=9$select%20id,name,room,firstdateandhour,repeatnumber,excludedates,ltext,stext,resa%20from%20prshows$1"));
                     webphase = 5;
                 }
                 break;
