@@ -17,7 +17,7 @@ public class main : MonoBehaviour
         public int room;
         public DateTime firstdh;
         public uint repeat;
-        public List<DateTime> exlud = new List<DateTime>();
+        public List<DateTime> excluded = new List<DateTime>();
         public byte[] img;
         public string ltext;
         public string stext;
@@ -90,8 +90,8 @@ public class main : MonoBehaviour
     private void parse()
     {
         shows = new List<oneshow>();
-        string[] bigp = datas.Split(new string[] { "%%" }, System.StringSplitOptions.None);
-        foreach (var chunk in bigp)
+        string[] chunks = datas.Split(new string[] { "%%" }, System.StringSplitOptions.None);
+        foreach (var chunk in chunks)
         {
             string[] p = chunk.Split('^');
             if (p.Length >= 9)
@@ -103,12 +103,12 @@ public class main : MonoBehaviour
                 DateTime.TryParse(p[3], out newOne.firstdh);
                 uint.TryParse(p[4], out newOne.repeat);
                 string[] excln = p[5].Split(';');
-                foreach (var food in excln)
+                foreach (var date in excln)
                 {
                     DateTime ex;
-                    if (DateTime.TryParse(food, out ex))
+                    if (DateTime.TryParse(date, out ex))
                     {
-                        newOne.exlud.Add(ex);
+                        newOne.excluded.Add(ex);
                     }
                 }
                 newOne.ltext = p[6];
