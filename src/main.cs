@@ -67,12 +67,11 @@ public class main : MonoBehaviour
     {
         float posy = template1.transform.position.y;
         int i;
-        int f = 0;
         foreach (var row in rows) Destroy(row);
         rows.Clear();
         for (i = 0; i < shows.Count; i++)
         {
-            GameObject template = ((f & 1) == 0) ? template1 : template2;
+            GameObject template = ((i & 1) == 0) ? template1 : template2;
             GameObject rec = GameObject.Instantiate(template, template.transform.parent);
             rec.SetActive(true);
             rows.Add(rec);
@@ -83,7 +82,6 @@ public class main : MonoBehaviour
             rec.transform.GetChild(3).GetComponent<TextMeshProUGUI>().text = shows[i].resa;
 
             posy -= 80f;
-            f++;
         }
     }
 
